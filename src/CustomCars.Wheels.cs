@@ -19,8 +19,11 @@ namespace PriviRo
             if (q == null)
             {
                 // Without a wheel in every corner the model is sized to the donor body, as Fit does
-                // for a donor with fewer than four wheels.
-                Bounds body = DonorBody(car, model);
+                // for a donor with fewer than four wheels. The body is measured with the model
+                // lifted out of the car for a moment.
+                model.SetParent(null, true);
+                Bounds body = ShowroomMod.LocalBounds(car, car);
+                model.SetParent(car, true);
                 Bounds b0 = ShowroomMod.LocalBounds(model, car);
                 float k0 = body.size.z / Mathf.Max(0.01f, Mathf.Max(b0.size.x, b0.size.z));
                 model.localScale *= k0;
@@ -96,27 +99,5 @@ namespace PriviRo
 
         // 1 / s, or 1 for a zero scale.
         private static float Inv(float s) => Mathf.Abs(s) < 0.0001f ? 1f : 1f / s;
-
-        // The donor's own meshes measured in the car's space, leaving out the model's.
-        // Each mesh's bounds are taken at their eight corners, as LocalBounds does.
-        private static Bounds DonorBody(Transform car, Transform model)
-        {
-            bool first = true;
-            Bounds b = default;
-            foreach (MeshFilter mf in car.GetComponentsInChildren<MeshFilter>(true))
-            {
-                if (mf.sharedMesh == null || mf.transform.IsChildOf(model)) continue;
-                Bounds mb = mf.sharedMesh.bounds;
-                for (int c = 0; c < 8; c++)
-                {
-                    Vector3 corner = mb.center + Vector3.Scale(mb.extents,
-                        new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1));
-                    Vector3 p = car.InverseTransformPoint(mf.transform.TransformPoint(corner));
-                    if (first) { b = new Bounds(p, Vector3.zero); first = false; }
-                    else b.Encapsulate(p);
-                }
-            }
-            return b;
-        }
     }
 }

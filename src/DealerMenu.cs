@@ -63,34 +63,17 @@ namespace PriviRo
             root.SetActive(false);
             root.layer = template.gameObject.layer;
 
-            // An overlay canvas above the game's HUD, scaled with the screen, with a raycaster
-            // so its buttons take clicks.
+            // An overlay canvas above the game's HUD, with a raycaster so its buttons take clicks.
             var canvas = root.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = 1000;
-            var scaler = root.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
             root.AddComponent<GraphicRaycaster>();
 
-            // A dim backdrop over the whole screen; it also keeps clicks off the game's HUD.
-            var backdrop = Panel(root.transform, "Backdrop", new Color(0f, 0f, 0f, 0.55f));
-            var brt = backdrop.rectTransform;
-            brt.anchorMin = Vector2.zero;
-            brt.anchorMax = Vector2.one;
-            brt.offsetMin = brt.offsetMax = Vector2.zero;
-
-            // The gold frame and the black panel, centred on the screen.
-            var frame = Panel(root.transform, "Frame", Gold);
-            Centre(frame.rectTransform, PanelW + 8f, PanelH + 8f);
-            var panel = Panel(root.transform, "Panel", new Color(Ink.r, Ink.g, Ink.b, 0.97f));
+            // The black panel, centred on the screen, under the showroom's title.
+            var panel = Panel(root.transform, "Panel", Ink);
             Centre(panel.rectTransform, PanelW, PanelH);
             var p = panel.transform;
-
             Text(p, "Title", "JJ'S LUXURY AUTOS", 0f, 28f, PanelW - 60f, 64f, 48f, Gold, FontStyles.Bold, TextAlignmentOptions.Center);
-            Text(p, "Subtitle", "Pick a car: it is delivered to the bay outside, ready to drive.", 0f, 92f, PanelW - 60f, 32f, 24f,
-                 Color.white, FontStyles.Normal, TextAlignmentOptions.Center);
 
             // The list: a masked viewport that scrolls vertically when the rows are taller than it.
             var list = Panel(p, "Car list", new Color(0f, 0f, 0f, 0.35f));
@@ -141,7 +124,6 @@ namespace PriviRo
                 cam.SetCanLook(false);
                 cam.FreeMouse();
             }
-            FreeCursor();
         }
 
         // Hides the menu and gives the camera and the mouse back to the game.
@@ -156,28 +138,15 @@ namespace PriviRo
                 cam.SetCanLook(true);
                 cam.LockMouse();
             }
-            else
-            {
-                Cursor.lockState = CursorLockMode.Locked;
-                Cursor.visible = false;
-            }
         }
 
-        // Called every frame: Escape closes an open menu; while it is open the cursor is kept
-        // free, in case a game script locks it again.
+        // Called every frame: Escape closes an open menu.
         public static void Tick()
         {
             if (!open) return;
             // The scene unload destroys the menu with everything else; nothing is left to close.
             if (root == null) { open = false; return; }
-            if (Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
-            if (Cursor.lockState != CursorLockMode.None || !Cursor.visible) FreeCursor();
-        }
-
-        private static void FreeCursor()
-        {
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
+            if (Input.GetKeyDown(KeyCode.Escape)) Close();
         }
 
         private static void Buy(Sales.Car car)

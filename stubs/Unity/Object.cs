@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's object model: Object (live registry, Instantiate, Destroy), GameObject, Component, scenes.
+// Stand-in for UnityEngine's object model: Object (live registry, Instantiate, Destroy), GameObject, Component, Resources.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ public class Object : Il2CppObjectBase
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
     public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
-    public override bool Equals(object o) => o is Object x ? this == x : o == null && destroyed;
+    public override bool Equals(object o) => ReferenceEquals(this, o) || (o is null && destroyed);
     public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
     // Without a parent the copy keeps the original's world pose; with one, its local pose.

@@ -37,14 +37,6 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour { }
 
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public float matchWidthOrHeight { get; set; }
-    }
-
     // Real: BaseRaycaster; lets a canvas's graphics take clicks.
     public class GraphicRaycaster : UIBehaviour { }
 }
