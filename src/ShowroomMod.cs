@@ -811,13 +811,15 @@ namespace PriviRo
 
             // Built at world level and parented at the end with its world position kept, so the
             // origin and yaw are world values.
+            // The grid comes first: a size it can't hold throws before anything is left at world
+            // level, outside the showroom that a failed build removes.
+            var cover = new bool[nx, nz];
             var t = new GameObject(name).transform;
             t.position = originPos;
             t.rotation = Quaternion.Euler(0f, yaw, 0f);
             // This lets the raycasts in Classify see the colliders built before this region.
             Physics.SyncTransforms();
 
-            var cover = new bool[nx, nz];
             int cells = 0;
             for (int i = 0; i < nx; i++)
             {
