@@ -11,10 +11,6 @@ public static class Engine
     internal static int Version;
     internal static void Changed() => Version++;
 
-    public static string SceneName { get; set; } = "Main";
-
-    public static IEnumerable<Object> All => Registry.Live().ToArray();
-
     // Moves Time forward by one frame of dt seconds.
     public static void Advance(float dt)
     {

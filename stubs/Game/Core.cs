@@ -27,13 +27,11 @@ namespace Il2CppScheduleOne.Money
     public class MoneyManager : DevUtilities.NetworkSingleton<MoneyManager>
     {
         public float onlineBalance { get; set; }
-        public readonly List<(string name, float amount, string note)> Transactions = new List<(string, float, string)>();
 
         // A purchase passes a negative unit amount.
         public void CreateOnlineTransaction(string _transaction_Name, float _unit_Amount, float _quantity, string _transaction_Note)
         {
             onlineBalance += _unit_Amount * _quantity;
-            Transactions.Add((_transaction_Name, _unit_Amount * _quantity, _transaction_Note));
         }
     }
 }

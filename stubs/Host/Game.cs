@@ -12,7 +12,6 @@ namespace HostStandIn
     public static partial class Game
     {
         public static MelonMod Mod { get; private set; }
-        public static string SceneName { get; private set; }
 
         public static void Start(MelonMod mod)
         {
@@ -24,7 +23,6 @@ namespace HostStandIn
         public static void LoadScene(string name)
         {
             Engine.UnloadScene();
-            SceneName = name;
             int index = 0;
             if (name == "Main") { MainScene.Build(); index = 1; }
             else new GameObject("Menu Camera", typeof(Camera)).tag = "MainCamera";

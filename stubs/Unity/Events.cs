@@ -14,7 +14,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) { if (call != null) calls.Add(call); }
         public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
-        public int ListenerCount => calls.Count;
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
 
@@ -24,7 +23,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) { if (call != null) calls.Add(call); }
         public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
-        public int ListenerCount => calls.Count;
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
