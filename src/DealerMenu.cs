@@ -40,8 +40,6 @@ namespace PriviRo
         private static ScrollRect? scroll;
         private static bool open;
 
-        internal static bool IsOpen => open && root != null;
-
         public static void Init(TextMeshProUGUI? textTemplate)
         {
             // A menu left from an earlier build is closed (so the camera and mouse come back)

@@ -27,16 +27,12 @@ namespace PriviRo
 
         // Every car for sale, in the order the showroom listed them (dearest first).
         public static IReadOnlyList<Car> Cars => cars;
-        public static Vector3 Spawn => spawn;
-        public static float Yaw => yaw;
 
         public static void Init(List<Car> list, Vector3 spawnAt, float spawnYaw)
         {
             // Each build replaces the list, so a rebuilt showroom never sells a car twice over.
             cars.Clear();
-            if (list != null)
-                foreach (var c in list)
-                    if (c != null && !string.IsNullOrEmpty(c.Key)) cars.Add(c);
+            cars.AddRange(list);
             spawn = spawnAt;
             yaw = spawnYaw;
             MelonLogger.Msg($"Sales: {cars.Count} cars for sale, delivered at {spawn.x:F2}, {spawn.y:F2}, {spawn.z:F2} facing {yaw:F0}");

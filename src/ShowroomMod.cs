@@ -809,11 +809,11 @@ namespace PriviRo
             float Lx(int i) => minX + (i + 0.5f) * GroundCell;
             float Lz(int j) => minZ + (j + 0.5f) * GroundCell;
 
-            // Built at world level and parented at the end with its world position kept, so the
-            // origin and yaw are world values.
             // The grid comes first: a size it can't hold throws before anything is left at world
             // level, outside the showroom that a failed build removes.
             var cover = new bool[nx, nz];
+            // Built at world level and parented at the end with its world position kept, so the
+            // origin and yaw are world values.
             var t = new GameObject(name).transform;
             t.position = originPos;
             t.rotation = Quaternion.Euler(0f, yaw, 0f);

@@ -33,8 +33,8 @@ namespace Tests
 
         static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.002f, expected + 0.002f);
 
-        // A vehicle made in the scene whose boot is built for slots slots when it wakes.
-        static StorageEntity WakeVehicle(int slots)
+        // A vehicle made in the scene, with the game's default boot, that wakes now.
+        static StorageEntity WakeVehicle()
         {
             var car = new GameObject("Kart");
             car.SetActive(false);
@@ -42,7 +42,6 @@ namespace Tests
             var boot = new GameObject("Boot");
             boot.transform.SetParent(car.transform);
             StorageEntity s = boot.AddComponent<StorageEntity>();
-            s.SlotCount = slots;
             car.SetActive(true);
             Vm.AllVehicles.Add(car.GetComponent<LandVehicle>());
             return s;
@@ -161,7 +160,7 @@ namespace Tests
             LandVehicle van = Vm.SpawnAndReturnVehicle("Van", Vector3.zero, Quaternion.identity, true);
             Assert.Equal(40, van.Storage.ItemSlots.Count);
             // So does one that no prefab sized.
-            Assert.Equal(40, WakeVehicle(20).ItemSlots.Count);
+            Assert.Equal(40, WakeVehicle().ItemSlots.Count);
             // The menu's tiles are grown once; a vehicle boot shows all 40 in 8 columns.
             Assert.Equal(1, Host.Count(Host.Log, "Storage menu: 20 -> 40 slot tiles"));
             Assert.Equal(40, Menu.SlotsUIs.Length);
@@ -181,7 +180,7 @@ namespace Tests
             parked.Storage.ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
             foreach (var s in kept) parked.Storage.ItemSlots.Add(s);
             StorageEntity crate = new GameObject("Crate").AddComponent<StorageEntity>();
-            StorageEntity fifty = WakeVehicle(20);
+            StorageEntity fifty = WakeVehicle();
             while (fifty.ItemSlots.Count < 50) fifty.ItemSlots.Add(new ItemSlot());
             Game.RunUntil(() => false, 1.5f);
             Assert.Equal(40, parked.Storage.ItemSlots.Count);
