@@ -1610,10 +1610,11 @@ namespace PriviRo
             {
                 var dir = Path.Combine(MelonEnvironment.UserDataDirectory, "PriviRo");
                 Directory.CreateDirectory(dir);
-                foreach (var m in CustomCars.Report) report.AppendLine(m);
+                var text = new StringBuilder(report.ToString());
+                foreach (var m in CustomCars.Report) text.AppendLine(m);
                 // The file is overwritten on every call with the whole report and CustomCars'
                 // lines.
-                File.WriteAllText(Path.Combine(dir, "showroom-report.txt"), report.ToString());
+                File.WriteAllText(Path.Combine(dir, "showroom-report.txt"), text.ToString());
             }
             catch (Exception ex) { MelonLogger.Warning("Could not write showroom report: " + ex.Message); }
         }
