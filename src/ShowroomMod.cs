@@ -30,8 +30,8 @@ namespace PriviRo
     {
         private const string RootName = "JJ_Luxury_Autos_Showroom";
         private const float Yaw = 150f;
-        private static readonly Vector3 FallbackCenter = new Vector3(-57.94f, 0f, -22.27f); // showroom centre on the dealership site
-        private const float FloorY = -2.51f;                                                // top of the dealership floor
+        private static readonly Vector3 Center = new Vector3(-57.94f, 0f, -22.27f); // showroom centre on the dealership site
+        private const float FloorY = -2.51f;                                        // top of the dealership floor
 
         // Where bought cars are delivered, next to the delivery bay.
         private static readonly Vector3 CarSpawn = new Vector3(-46.45f, -1.50f, -31.62f);
@@ -121,8 +121,7 @@ namespace PriviRo
         private void KeepRainOut()
         {
             // frame is null until a build, so nothing runs before that.
-            var cam = frame;
-            if (cam == null || Time.unscaledTime < nextRainCheck) return;
+            if (frame == null || Time.unscaledTime < nextRainCheck) return;
             // Polled five times a second, not every frame.
             nextRainCheck = Time.unscaledTime + 0.2f;
 
@@ -132,7 +131,7 @@ namespace PriviRo
             {
                 // Tested in showroom coordinates, so the yaw needs no handling. Inside means |x| <
                 // 16, |z| < 10.8 and y between -1 and the 6.6 m ceiling.
-                var local = cam.InverseTransformPoint(camera.transform.position);
+                var local = frame.InverseTransformPoint(camera.transform.position);
                 inside = Mathf.Abs(local.x) < HalfW && Mathf.Abs(local.z) < HalfD
                          && local.y > -1f && local.y < Height;
             }
@@ -244,11 +243,10 @@ namespace PriviRo
             var old = GameObject.Find(RootName);
             if (old != null) Object.Destroy(old);
 
-            var c = FallbackCenter;
-            report.AppendLine($"Center {c.x:F2},{c.z:F2}  floorY {FloorY:F2}");
+            report.AppendLine($"Center {Center.x:F2},{Center.z:F2}  floorY {FloorY:F2}");
 
             var rootGo = new GameObject(RootName);
-            rootGo.transform.position = new Vector3(c.x, FloorY, c.z);
+            rootGo.transform.position = new Vector3(Center.x, FloorY, Center.z);
             rootGo.transform.rotation = Quaternion.Euler(0f, Yaw, 0f);
             // frame is the parent and the coordinate space for everything below. Positions in this
             // class are showroom-local unless converted.
@@ -258,10 +256,9 @@ namespace PriviRo
             {
                 // Materials come first, because every Box and Cylinder below takes one of them.
                 MakeMaterials();
-                var tv = ComputerBounds;
                 BuildShell(0f);
-                BuildComputer(tv);
-                BuildSalesArea(tv);
+                BuildComputer(ComputerBounds);
+                BuildSalesArea(ComputerBounds);
                 // A shelter failure only goes into the report; the rest of the showroom is still
                 // built.
                 try { AddRainShelter(); }
@@ -305,8 +302,8 @@ namespace PriviRo
         private void LinkShelter()
         {
             if (shelterEnclosure == null) return;
-            var EM = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Weather.EnvironmentManager>.Instance;
-            var list = EM != null ? EM._weatherEnclosures : null;
+            var environment = NetworkSingleton<Il2CppScheduleOne.Weather.EnvironmentManager>.Instance;
+            var list = environment != null ? environment._weatherEnclosures : null;
             if (list == null) return;
             // The shelter is added at most once. shelterLinked is set as soon as the list is
             // reachable, so polling stops until a new shelter is built.
@@ -378,14 +375,14 @@ namespace PriviRo
         /// <summary>
         /// The sales computer: a desk monitor whose interaction opens the dealer menu.
         /// </summary>
-        private void BuildComputer(Bounds tv)
+        private void BuildComputer(Bounds monitor)
         {
             var go = new GameObject("JJ sales computer");
             go.transform.SetParent(frame, false);
             // ComputerBounds is in showroom coordinates, and the monitor faces +z, into the room.
-            go.transform.localPosition = tv.center;
+            go.transform.localPosition = monitor.center;
             var t = go.transform;
-            float w = tv.size.x, h = tv.size.y;
+            float w = monitor.size.x, h = monitor.size.y;
             Box(t, "Monitor body", Vector3.zero, new Vector3(w, h, 0.08f), matGloss, false);
             // The bezel, screen and labels step out a few millimetres in front of the body's face
             // at 0.04, so no two share a plane.
@@ -410,7 +407,7 @@ namespace PriviRo
             // Il2Cpp through DelegateSupport.
             if (click.onInteractStart == null) click.onInteractStart = new UnityEvent();
             click.onInteractStart.AddListener(DelegateSupport.ConvertDelegate<UnityAction>(new Action(DealerMenu.Open)));
-            report.AppendLine($"Sales computer at showroom x {tv.center.x:F2} z {tv.center.z:F2}, interaction layer {go.layer}");
+            report.AppendLine($"Sales computer at showroom x {monitor.center.x:F2} z {monitor.center.z:F2}, interaction layer {go.layer}");
         }
 
         // ---------------- building ----------------
@@ -948,17 +945,17 @@ namespace PriviRo
         }
 
         /// <summary>The sales desk: feature wall, counters, screen plinth and rug around the computer.</summary>
-        private void BuildSalesArea(Bounds tv)
+        private void BuildSalesArea(Bounds monitor)
         {
             var g = Group("Sales desk");
-            float cx = tv.center.x;
+            float cx = monitor.center.x;
             // The width is clamped to 0.6–2.5 m for the plinth and the counter spacing.
-            float w = Mathf.Clamp(tv.size.x, 0.6f, 2.5f);
+            float w = Mathf.Clamp(monitor.size.x, 0.6f, 2.5f);
             // feature wall just behind the monitor, its name band at least 3 m up
-            float backZ = Mathf.Max(-10.3f, tv.min.z - 0.45f);
+            float backZ = Mathf.Max(-10.3f, monitor.min.z - 0.45f);
             // The monitor top is at 1.83, and 1.83 + 0.7 = 2.53 is less than 3.0, so the wall is
             // 3.9 m tall.
-            float bandTop = Mathf.Max(tv.max.y + 0.7f, 3.0f);
+            float bandTop = Mathf.Max(monitor.max.y + 0.7f, 3.0f);
             float wallH = bandTop + 0.9f;
             Box(g, "Feature wall", new Vector3(cx, wallH / 2f, backZ - 0.12f), new Vector3(9.2f, wallH, 0.24f), matGloss, true);
             Box(g, "Feature frame top", new Vector3(cx, wallH - 0.04f, backZ + 0.01f), new Vector3(9.2f, 0.08f, 0.03f), matGold, false);
@@ -973,15 +970,15 @@ namespace PriviRo
                 // centred 2.835 m from the screen, leaving 1 m between the counter and the monitor
                 // edge.
                 float px = cx + side * (w / 2f + 2.2f);
-                Box(g, "Counter", new Vector3(px, 0.52f, tv.center.z), new Vector3(2.4f, 1.04f, 0.9f), matGloss, true);
-                Box(g, "Counter top", new Vector3(px, 1.06f, tv.center.z), new Vector3(2.5f, 0.05f, 1.0f), matGold, false);
+                Box(g, "Counter", new Vector3(px, 0.52f, monitor.center.z), new Vector3(2.4f, 1.04f, 0.9f), matGloss, true);
+                Box(g, "Counter top", new Vector3(px, 1.06f, monitor.center.z), new Vector3(2.5f, 0.05f, 1.0f), matGold, false);
             }
             // plinth under the screen
-            if (tv.min.y > 0.08f)
-                Box(g, "Screen plinth", new Vector3(cx, tv.min.y / 2f, tv.center.z - 0.15f), new Vector3(w * 0.5f, tv.min.y, Wall), matGloss, true);
+            if (monitor.min.y > 0.08f)
+                Box(g, "Screen plinth", new Vector3(cx, monitor.min.y / 2f, monitor.center.z - 0.15f), new Vector3(w * 0.5f, monitor.min.y, Wall), matGloss, true);
             // a gold-edged rug in front of the desk
-            Box(g, "Rug border", new Vector3(cx, 0.004f, tv.center.z + 1.9f), new Vector3(4.8f, 0.008f, 2.4f), matGold, false);
-            Box(g, "Rug", new Vector3(cx, 0.006f, tv.center.z + 1.9f), new Vector3(4.6f, 0.01f, 2.2f), matGloss, false);
+            Box(g, "Rug border", new Vector3(cx, 0.004f, monitor.center.z + 1.9f), new Vector3(4.8f, 0.008f, 2.4f), matGold, false);
+            Box(g, "Rug", new Vector3(cx, 0.006f, monitor.center.z + 1.9f), new Vector3(4.6f, 0.01f, 2.2f), matGloss, false);
         }
 
         // ---------------- rain shelter ----------------
@@ -997,19 +994,19 @@ namespace PriviRo
             }
             float stereoLimit = 0.5f, blendSpeed = 2f, back = 0f, front = 0f;
             LayerMask? layers = default;
-            foreach (var rain in Object.FindObjectsOfType<Il2CppScheduleOne.Core.Weather.WeatherEnclosure>())
+            foreach (var existing in Object.FindObjectsOfType<Il2CppScheduleOne.Core.Weather.WeatherEnclosure>())
             {
                 // Only the first enclosure that has strips is read. If there is none, the defaults
                 // above stay and no collision layers are set.
-                if (rain == null || rain._enclosures == null || rain._enclosures.Count == 0) continue;
+                if (existing == null || existing._enclosures == null || existing._enclosures.Count == 0) continue;
                 // copy the settings of the first enclosure that has strips
-                stereoLimit = rain._stereoPanLimit;
-                blendSpeed = rain._blendChangeSpeed;
-                var t = rain._enclosures[0];
-                if (t == null) break;
-                layers = t._collisionLayers;
-                back = t._backRadius;
-                front = t._frontRadius;
+                stereoLimit = existing._stereoPanLimit;
+                blendSpeed = existing._blendChangeSpeed;
+                var first = existing._enclosures[0];
+                if (first == null) break;
+                layers = first._collisionLayers;
+                back = first._backRadius;
+                front = first._frontRadius;
                 break;
             }
             var host = new GameObject("Rain shelter");
@@ -1073,17 +1070,17 @@ namespace PriviRo
             var g = Group("Lights");
             // Point lights over the floor and the desk, two spots on the feature wall and
             // two lamps outside the storefront.
-            Color cool = new Color(1f, 0.88f, 0.7f); // warm white
+            Color warm = new Color(1f, 0.88f, 0.7f);
             var lamps = new[]
             {
                 new Vector3(-8f, 5.8f, 6f), new Vector3(8f, 5.8f, 6f), new Vector3(-8f, 5.8f, -1f), new Vector3(8f, 5.8f, -1f),
                 new Vector3(0f, 5.8f, 2.5f), new Vector3(0f, 3.6f, -4.5f),
             };
-            foreach (var s in lamps) AddLight(g, s, LightType.Point, cool, 2.2f, 13f, Vector3.down);
+            foreach (var s in lamps) AddLight(g, s, LightType.Point, warm, 2.2f, 13f, Vector3.down);
             foreach (float side in new[] { -1f, 1f })
             {
-                AddLight(g, new Vector3(side * 11f, 6f, -4.5f), LightType.Spot, cool, 6f, 12f, new Vector3(0f, -5.4f, -2.7f));
-                AddLight(g, new Vector3(side * 8f, 5.8f, 12.4f), LightType.Point, cool, 1.4f, 6f, Vector3.down);
+                AddLight(g, new Vector3(side * 11f, 6f, -4.5f), LightType.Spot, warm, 6f, 12f, new Vector3(0f, -5.4f, -2.7f));
+                AddLight(g, new Vector3(side * 8f, 5.8f, 12.4f), LightType.Point, warm, 1.4f, 6f, Vector3.down);
             }
         }
 
@@ -1103,9 +1100,9 @@ namespace PriviRo
             // outwards, then the back row the same way. After the heroes, the dearest cars
             // therefore land in the front row nearest the centre.
             foreach (var (z, front) in new[] { (7.5f, true), (-0.3f, false) })
-                foreach (float row in new[] { 4.6f, 9.0f, 13.4f })
+                foreach (float offset in new[] { 4.6f, 9.0f, 13.4f })
                     foreach (float side in new[] { -1f, 1f })
-                        slots.Add((side * row, z, front ? -side * 8f : 180f + side * 8f, front));
+                        slots.Add((side * offset, z, front ? -side * 8f : 180f + side * 8f, front));
 
             int next = 0;
             for (int i = 0; i < heroes.Length; i++)
@@ -1567,9 +1564,9 @@ namespace PriviRo
 
         internal static Bounds LocalBounds(Transform root, Transform space)
         {
-            // first marks that a point has been taken. With no meshes the result is a zero box,
+            // any marks that a point has been taken. With no meshes the result is a zero box,
             // which PlaceCar treats as nothing to show.
-            bool first = false;
+            bool any = false;
             Bounds b = default;
             foreach (var mf in root.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -1583,7 +1580,7 @@ namespace PriviRo
                     var corner = mb.center + Vector3.Scale(mb.extents,
                         new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1));
                     var p = space.InverseTransformPoint(mf.transform.TransformPoint(corner));
-                    if (!first) { b = new Bounds(p, Vector3.zero); first = true; }
+                    if (!any) { b = new Bounds(p, Vector3.zero); any = true; }
                     else b.Encapsulate(p);
                 }
             }
