@@ -131,7 +131,7 @@ namespace PriviRo
             // holding just null yields no cars.
             var cfgs = JsonSerializer.Deserialize<List<CarConfig>>(File.ReadAllText(path),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true, AllowTrailingCommas = true,
-                    ReadCommentHandling = System.Text.Json.JsonCommentHandling.Skip });
+                    ReadCommentHandling = JsonCommentHandling.Skip });
             if (cfgs == null) return;
 
             FindBaseMaterials();
@@ -170,7 +170,7 @@ namespace PriviRo
 
             // The clone sits under the inactive holder. SetActive(true) only sets its own flag, so
             // it stays inactive in the scene, while copies spawned from it come out active.
-            GameObject go = UnityEngine.Object.Instantiate(donor, holder.transform).Cast<GameObject>();
+            GameObject go = UnityEngine.Object.Instantiate(donor, holder.transform);
             go.name = cfg.Key;
             go.SetActive(true);
             go.transform.localPosition = Vector3.zero;
@@ -503,7 +503,7 @@ namespace PriviRo
                 if (rest.Count == 0) UnityEngine.Object.DestroyImmediate(mf.gameObject);
                 else { src.triangles = rest.ToArray(); src.RecalculateBounds(); }
             }
-            Note($"Split {extra.Count} combined meshes into four wheels (tyre {(target[0].Value.size.y):F2} model units tall)");
+            Note($"Split {extra.Count} combined meshes into four wheels (tyre {target[0].Value.size.y:F2} model units tall)");
             return true;
         }
 
@@ -637,7 +637,7 @@ namespace PriviRo
                     object[] args = new object[ps.Length];
                     args[0] = netObject;
                     for (int i = 1; i < ps.Length; i++)
-                        args[i] = ps[i].ParameterType == typeof(bool) ? (object)true : ps[i].DefaultValue;
+                        args[i] = ps[i].ParameterType == typeof(bool) ? true : ps[i].DefaultValue;
                     method.Invoke(prefabs, args);
                     break;
                 }
@@ -794,7 +794,7 @@ namespace PriviRo
                     GameObject last = tiles[tiles.Length - 1].gameObject;
                     for (int i = tiles.Length; i < StorageSlots; i++)
                     {
-                        GameObject tile = UnityEngine.Object.Instantiate(last, last.transform.parent).Cast<GameObject>();
+                        GameObject tile = UnityEngine.Object.Instantiate(last, last.transform.parent);
                         tile.name = "GARVOLIX extra slot " + (i + 1);
                         // The extra tiles start hidden and appear only for a storage with that
                         // many slots.

@@ -226,7 +226,7 @@ namespace PriviRo
         {
             // A clone of a game text keeps its font and material, as the showroom's labels do. It
             // stays inactive while it is reparented and reset.
-            var go = Object.Instantiate(template!.gameObject).Cast<GameObject>();
+            var go = Object.Instantiate(template!.gameObject);
             go.name = name;
             go.layer = parent.gameObject.layer;
             go.SetActive(false);

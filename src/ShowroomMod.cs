@@ -76,7 +76,7 @@ namespace PriviRo
 
         // Materials
         private Material? matFloor, matMarble, matWall, matGloss, matGold, matCeiling, matAsphalt, matConcrete, matGlass, matLightStrip;
-        private Il2CppTMPro.TextMeshProUGUI? template;
+        private TextMeshProUGUI? template;
         private Transform? frame;
         private bool cameraInside;
         private float nextRainCheck;
@@ -432,11 +432,11 @@ namespace PriviRo
             // side walls with two gold trim lines on each face
             foreach (float side in new[] { -1f, 1f })
             {
-                // 15.85 is HalfW - Wall/2, so the outer face is at x ±16.
-                Box(b, "Side wall", new Vector3(side * 15.85f, Height / 2f, 0f), new Vector3(Wall, Height, 21.6f), matWall, true);
+                // The outer face is at x ±HalfW.
+                Box(b, "Side wall", new Vector3(side * (HalfW - Wall / 2f), Height / 2f, 0f), new Vector3(Wall, Height, 21.6f), matWall, true);
                 foreach (float y in new[] { 0.12f, 5f })
                     foreach (float face in new[] { -1f, 1f })
-                        Box(b, "Gold trim", new Vector3(side * 15.85f + face * (Wall / 2f + 0.01f), y, 0f), new Vector3(0.02f, 0.06f, 21.6f), matGold, false);
+                        Box(b, "Gold trim", new Vector3(side * (HalfW - Wall / 2f) + face * (Wall / 2f + 0.01f), y, 0f), new Vector3(0.02f, 0.06f, 21.6f), matGold, false);
             }
             Box(b, "Back wall", new Vector3(0f, Height / 2f, -(HalfD - Wall / 2f)), new Vector3(32f, Height, Wall), matWall, true);
             foreach (float y in new[] { 0.12f, 5f })
@@ -932,7 +932,7 @@ namespace PriviRo
             float best = float.NegativeInfinity;
             foreach (var hit in Physics.RaycastAll(from, Vector3.down, depth, ~0, QueryTriggerInteraction.Ignore))
                 if (Usable(hit.collider) && hit.point.y > best) best = hit.point.y;
-            return float.IsNegativeInfinity(best) ? (float?)null : best;
+            return float.IsNegativeInfinity(best) ? null : best;
         }
 
         // Static world ground: no physics objects, players or parts of the showroom.
@@ -1191,8 +1191,7 @@ namespace PriviRo
         /// <summary>
         /// Matches names like LOD1, LOD_2, lod 3 or LOD.4; LOD0 does not match.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex LowerLod =
-            new System.Text.RegularExpressions.Regex(@"LOD[_ .]?[1-9]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        private static readonly Regex LowerLod = new Regex(@"LOD[_ .]?[1-9]", RegexOptions.IgnoreCase);
 
         // The display copies must use a car's own LOD0 shells: copying every level
         // renders several overlapping bodies.
@@ -1366,8 +1365,7 @@ namespace PriviRo
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: true) { name = "JJ marble" };
             var px = new Color[size * size];
 
-            // Three colours only: black ground, cream veins, gold slab edges.
-            var ground = new Color(0.035f, 0.035f, 0.04f);
+            // Three colours only: an Ink ground, cream veins, gold slab edges.
             var vein   = new Color(0.78f, 0.66f, 0.42f);
             var gold   = new Color(0.72f, 0.56f, 0.26f);
 
@@ -1391,7 +1389,7 @@ namespace PriviRo
                     float veinLine = Mathf.Pow(1f - v, 22f);
 
                     // a sharp vein line with a faint halo around it
-                    var c = Color.Lerp(ground * (0.85f + 0.3f * turb / 1.94f), vein,
+                    var c = Color.Lerp(Ink * (0.85f + 0.3f * turb / 1.94f), vein,
                                        Mathf.Clamp01(veinLine * 0.85f + Mathf.Pow(1f - v, 5f) * 0.08f));
 
                     // edge is the distance to the nearest texture border. The outer 2 px are gold
@@ -1525,7 +1523,7 @@ namespace PriviRo
         {
             // A clone of a game text keeps its font and material. It stays inactive while it is
             // reparented and reset.
-            var go = Object.Instantiate(template!.gameObject).Cast<GameObject>();
+            var go = Object.Instantiate(template!.gameObject);
             go.name = value;
             go.layer = parent.gameObject.layer;
             go.SetActive(false);
@@ -1598,7 +1596,7 @@ namespace PriviRo
                 if (col.transform.root.name.IndexOf("Player", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 if (hit.point.y > best) best = hit.point.y;
             }
-            return float.IsNegativeInfinity(best) ? (float?)null : best;
+            return float.IsNegativeInfinity(best) ? null : best;
         }
 
         private void WriteReport()

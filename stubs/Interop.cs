@@ -18,7 +18,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         internal static IntPtr NextPointer() => new IntPtr(Interlocked.Increment(ref next));
         internal void NewPointer() { pointer = NextPointer(); }
 
-        public T Cast<T>() where T : Il2CppObjectBase => (T)(object)this;
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
     }
 }
