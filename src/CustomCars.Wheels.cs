@@ -10,7 +10,7 @@ namespace PriviRo
         // corner's wheel parts are handed to the donor wheel there, so they turn and
         // steer with the game's own wheel.
         private static void FitWheels(CarConfig cfg, Transform car, Transform model,
-            List<(Transform part, WheelCollider col, Vector3 pos)> donorWheels, float fx, float dz, float front, float rear)
+            List<(Transform part, WheelCollider col, Vector3 pos)> donorWheels, float meanX, float meanZ, float front, float rear)
         {
             // The wheel parts of each corner. A model whose wheels are baked into one mesh has none
             // until SplitWheels cuts them out.
@@ -41,30 +41,30 @@ namespace PriviRo
             float k = (front - rear) / Mathf.Max(0.01f, wheelbase);
             model.localScale *= k;
 
-            // The centre of the model's wheels goes over the donor's (fx, dz), at the donor wheel
-            // centres' mean height.
-            float fy = 0f;
-            foreach (var w in donorWheels) fy += w.pos.y;
-            fy /= donorWheels.Count;
+            // The centre of the model's wheels goes over the donor's (meanX, meanZ), at the donor
+            // wheel centres' mean height.
+            float meanY = 0f;
+            foreach (var w in donorWheels) meanY += w.pos.y;
+            meanY /= donorWheels.Count;
             q = Quadrants(car, model);
             Vector3 mid = (q[0].center + q[1].center + q[2].center + q[3].center) * 0.25f;
-            model.localPosition += new Vector3(fx - mid.x, fy - mid.y, dz - mid.z);
+            model.localPosition += new Vector3(meanX - mid.x, meanY - mid.y, meanZ - mid.z);
 
             q = Quadrants(car, model);
             List<Transform>[] parts = PartsByQuadrant(car, model);
             float radius = 0f;
             for (int c = 0; c < 4; c++)
             {
-                // The corner's donor wheel is the nearest one numbered the same way around (fx, dz);
-                // only when that corner has none does any nearer wheel do. A six-wheeler's second
-                // rear wheel keeps nothing.
+                // The corner's donor wheel is the nearest one numbered the same way around
+                // (meanX, meanZ); only when that corner has none does any nearer wheel do. A
+                // six-wheeler's second rear wheel keeps nothing.
                 int best = 0;
                 float bestScore = float.MaxValue;
                 for (int i = 0; i < donorWheels.Count; i++)
                 {
                     Vector3 p = donorWheels[i].pos;
                     float score = (p - q[c].center).sqrMagnitude
-                        + ((p.z > dz ? 2 : 0) + (p.x > fx ? 1 : 0) == c ? 0f : 1e6f);
+                        + ((p.z > meanZ ? 2 : 0) + (p.x > meanX ? 1 : 0) == c ? 0f : 1e6f);
                     if (score < bestScore) { bestScore = score; best = i; }
                 }
                 var (part, col, pos) = donorWheels[best];

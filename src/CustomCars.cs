@@ -263,19 +263,19 @@ namespace PriviRo
                 return;
             }
 
-            float fx = 0f, fy = 0f, dz = 0f;
-            foreach (var w in donorWheels) { fx += w.pos.x; fy += w.pos.y; dz += w.pos.z; }
+            float meanX = 0f, meanZ = 0f;
+            foreach (var w in donorWheels) { meanX += w.pos.x; meanZ += w.pos.z; }
             // The mean z splits the donor's wheels into front and rear. front and rear are the
             // mean z of each group.
-            fx /= donorWheels.Count; fy /= donorWheels.Count; dz /= donorWheels.Count;
-            float front = Avg(donorWheels, w => w.pos.z > dz);
-            float rear  = Avg(donorWheels, w => w.pos.z <= dz);
+            meanX /= donorWheels.Count; meanZ /= donorWheels.Count;
+            float front = Avg(donorWheels, w => w.pos.z > meanZ);
+            float rear  = Avg(donorWheels, w => w.pos.z <= meanZ);
             // PartsByQuadrant reads wheelNames through NamedWheelPart. It is cleared in finally so
             // the next car never inherits this car's names.
             wheelNames = cfg.WheelParts.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             try
             {
-                FitWheels(cfg, car, model, donorWheels, fx, dz, front, rear);
+                FitWheels(cfg, car, model, donorWheels, meanX, meanZ, front, rear);
             }
             finally { wheelNames = Array.Empty<string>(); }
         }
@@ -586,7 +586,7 @@ namespace PriviRo
             vc.BodyMeshes = new Il2CppReferenceArray<VehicleColor.BodyMesh>(bodyMeshes.ToArray());
             // The factory shade is whichever stock shade sits nearest the model's
             // own, and the vehicle opens in it until the player picks another.
-            string hex = vc.DefaultColor.ToString();
+            string colorName = vc.DefaultColor.ToString();
             Il2CppSystem.Collections.Generic.List<VehicleColors.VehicleColorData> lib =
                 Singleton<VehicleColors>.Instance?.colorLibrary;
             if (lib != null && factoryShade != null)
@@ -602,10 +602,10 @@ namespace PriviRo
                     float dist = (c.r - factoryShade.Value.r) * (c.r - factoryShade.Value.r)
                                + (c.g - factoryShade.Value.g) * (c.g - factoryShade.Value.g)
                                + (c.b - factoryShade.Value.b) * (c.b - factoryShade.Value.b);
-                    if (dist < best) { best = dist; vc.DefaultColor = d.color; hex = d.colorName; }
+                    if (dist < best) { best = dist; vc.DefaultColor = d.color; colorName = d.colorName; }
                 }
             }
-            Note($"{cfg.Name}: repaintable ({bodyMeshes.Count} paint parts), starts {hex}");
+            Note($"{cfg.Name}: repaintable ({bodyMeshes.Count} paint parts), starts {colorName}");
         }
 
         private static bool NamedWheelPart(Transform t, Transform model)
