@@ -10,7 +10,7 @@ namespace PriviRo
         // corner's wheel parts are handed to the donor wheel there, so they turn and
         // steer with the game's own wheel.
         private static void FitWheels(CarConfig cfg, Transform car, Transform model,
-            List<(Transform part, WheelCollider col, Vector3 pos)> donorWheels, float meanX, float meanZ, float front, float rear)
+            List<(Transform part, WheelCollider col, Vector3 pos)> donorWheels, Bounds donorBody, float meanX, float meanZ, float front, float rear)
         {
             // The wheel parts of each corner. A model whose wheels are baked into one mesh has none
             // until SplitWheels cuts them out.
@@ -19,17 +19,8 @@ namespace PriviRo
             if (q == null)
             {
                 // Without a wheel in every corner the model is sized to the donor body, as Fit does
-                // for a donor with fewer than four wheels. The body is measured with the model
-                // lifted out of the car for a moment.
-                model.SetParent(null, true);
-                Bounds body = ShowroomMod.LocalBounds(car, car);
-                model.SetParent(car, true);
-                Bounds b0 = ShowroomMod.LocalBounds(model, car);
-                float k0 = body.size.z / Mathf.Max(0.01f, Mathf.Max(b0.size.x, b0.size.z));
-                model.localScale *= k0;
-                b0 = ShowroomMod.LocalBounds(model, car);
-                model.localPosition += new Vector3(body.center.x - b0.center.x,
-                    body.min.y - b0.min.y, body.center.z - b0.center.z);
+                // for a donor with fewer than four wheels.
+                float k0 = SizeToBody(car, model, donorBody);
                 Note($"{cfg.Name}: no wheels found in the model's four corners; sized to the donor body (x{k0:F3})");
                 return;
             }

@@ -251,14 +251,7 @@ namespace PriviRo
             }
             if (donorWheels.Count < 4)
             {
-                Bounds b0 = ShowroomMod.LocalBounds(model, car);
-                // The model's longer horizontal side is scaled to the donor's length. The 0.01
-                // floor keeps a flat or empty model from dividing by zero.
-                float k0 = donorBody.size.z / Mathf.Max(0.01f, Mathf.Max(b0.size.x, b0.size.z));
-                model.localScale *= k0;
-                b0 = ShowroomMod.LocalBounds(model, car);
-                model.localPosition += new Vector3(donorBody.center.x - b0.center.x,
-                    donorBody.min.y - b0.min.y, donorBody.center.z - b0.center.z);
+                float k0 = SizeToBody(car, model, donorBody);
                 Note($"{cfg.Name}: donor has {donorWheels.Count} wheels; sized to the donor body (x{k0:F3})");
                 return;
             }
@@ -275,9 +268,23 @@ namespace PriviRo
             wheelNames = cfg.WheelParts.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             try
             {
-                FitWheels(cfg, car, model, donorWheels, meanX, meanZ, front, rear);
+                FitWheels(cfg, car, model, donorWheels, donorBody, meanX, meanZ, front, rear);
             }
             finally { wheelNames = Array.Empty<string>(); }
+        }
+
+        // Sizes the model to the donor body and sets it in the body's place; returns the scale.
+        private static float SizeToBody(Transform car, Transform model, Bounds donorBody)
+        {
+            Bounds b0 = ShowroomMod.LocalBounds(model, car);
+            // The model's longer horizontal side is scaled to the donor's length. The 0.01
+            // floor keeps a flat or empty model from dividing by zero.
+            float k0 = donorBody.size.z / Mathf.Max(0.01f, Mathf.Max(b0.size.x, b0.size.z));
+            model.localScale *= k0;
+            b0 = ShowroomMod.LocalBounds(model, car);
+            model.localPosition += new Vector3(donorBody.center.x - b0.center.x,
+                donorBody.min.y - b0.min.y, donorBody.center.z - b0.center.z);
+            return k0;
         }
 
         // The mean z of the wheels picked.
