@@ -30,8 +30,6 @@ namespace PriviRo
         private const float ListTop = 136f, ListW = 920f, ListH = 500f;
         private const float RowH = 72f, RowGap = 6f;
 
-        private static readonly Color Gold = new Color(0.86f, 0.69f, 0.32f);
-        private static readonly Color Ink = new Color(0.035f, 0.035f, 0.04f);
         private static readonly Color Warn = new Color(1f, 0.45f, 0.40f);
 
         private static GameObject? root;
@@ -68,10 +66,10 @@ namespace PriviRo
             root.AddComponent<GraphicRaycaster>();
 
             // The black panel, centred on the screen, under the showroom's title.
-            var panel = Panel(root.transform, "Panel", Ink);
+            var panel = Panel(root.transform, "Panel", ShowroomMod.Ink);
             Centre(panel.rectTransform, PanelW, PanelH);
             var p = panel.transform;
-            Text(p, "Title", "JJ'S LUXURY AUTOS", 0f, 28f, PanelW - 60f, 64f, 48f, Gold, FontStyles.Bold, TextAlignmentOptions.Center);
+            Text(p, "Title", "JJ'S LUXURY AUTOS", 0f, 28f, PanelW - 60f, 64f, 48f, ShowroomMod.Gold, FontStyles.Bold, TextAlignmentOptions.Center);
 
             // The list: a masked viewport that scrolls vertically when the rows are taller than it.
             var list = Panel(p, "Car list", new Color(0f, 0f, 0f, 0.35f));
@@ -95,7 +93,7 @@ namespace PriviRo
             status = Text(p, "Status", "", 0f, ListTop + ListH + 14f, PanelW - 60f, 64f, 24f, Color.white,
                           FontStyles.Normal, TextAlignmentOptions.Center, wrap: true);
 
-            MakeButton(p, "Close", "CLOSE", 0f, PanelH - 84f, 220f, 56f, new Color(0.16f, 0.16f, 0.17f), Gold,
+            MakeButton(p, "Close", "CLOSE", 0f, PanelH - 84f, 220f, 56f, new Color(0.16f, 0.16f, 0.17f), ShowroomMod.Gold,
                    new Action(Close));
 
             MelonLogger.Msg("Dealer menu built: " + cars.Count + " cars.");
@@ -151,7 +149,7 @@ namespace PriviRo
         {
             // The answer goes to the status line: gold for a sale, red for a refusal.
             bool sold = Sales.Buy(car, out var answer);
-            SetStatus(answer, sold ? Gold : Warn);
+            SetStatus(answer, sold ? ShowroomMod.Gold : Warn);
         }
 
         private static void SetStatus(string text, Color color)
@@ -175,8 +173,8 @@ namespace PriviRo
             // x is measured from the row's centre: the name fills the left, the price and the
             // button sit on the right.
             Text(t, "Name", car.Name, -175f, 0f, 510f, h, 30f, Color.white, FontStyles.Bold, TextAlignmentOptions.Left);
-            Text(t, "Price", Sales.PriceText(car.Price), 200f, 0f, 220f, h, 28f, Gold, FontStyles.Normal, TextAlignmentOptions.Right);
-            var buy = MakeButton(t, "Buy " + car.Key, "BUY", 375f, 8f, 110f, h - 16f, Gold, Ink, new Action(() => Buy(car)));
+            Text(t, "Price", Sales.PriceText(car.Price), 200f, 0f, 220f, h, 28f, ShowroomMod.Gold, FontStyles.Normal, TextAlignmentOptions.Right);
+            var buy = MakeButton(t, "Buy " + car.Key, "BUY", 375f, 8f, 110f, h - 16f, ShowroomMod.Gold, ShowroomMod.Ink, new Action(() => Buy(car)));
             // An unpriced car can't be bought here; its row still lists it.
             buy.interactable = car.Price > 0;
         }

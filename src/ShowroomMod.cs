@@ -99,9 +99,9 @@ namespace PriviRo
               "El_Camino" };
 
         // Storefront colours
-        private static readonly Color Gold = new Color(0.86f, 0.69f, 0.32f);
+        internal static readonly Color Gold = new Color(0.86f, 0.69f, 0.32f);
         private static readonly Color GoldDark = new Color(0.3f, 0.23f, 0.09f);
-        private static readonly Color Ink = new Color(0.035f, 0.035f, 0.04f);
+        internal static readonly Color Ink = new Color(0.035f, 0.035f, 0.04f);
 
         public override void OnSceneWasLoaded(int buildIndex, string sceneName)
         {
