@@ -38,7 +38,7 @@ namespace PriviRo
             MelonLogger.Msg($"Sales: {cars.Count} cars for sale, delivered at {spawn.x:F2}, {spawn.y:F2}, {spawn.z:F2} facing {yaw:F0}");
         }
 
-        // The price as the plaques show it.
+        // The price as the plaques and the dealer menu show it.
         public static string PriceText(int price) => price > 0 ? "$" + price.ToString("N0") : "Ask at the desk";
 
         // Buys one car. The answer is a sentence for the menu's status line; the result says

@@ -1269,7 +1269,7 @@ namespace PriviRo
             Box(p, "Gold frame", new Vector3(0f, 1.0f, 0f), new Vector3(0.84f, 0.46f, 0.03f), matGold, false);
             Box(p, "Board", new Vector3(0f, 1.0f, 0.012f), new Vector3(0.80f, 0.42f, 0.03f), matGloss, false);
             string a = listing == null ? "COMING SOON" : listing.Name.ToUpperInvariant();
-            string b = listing == null ? "Reserved for new arrivals" : (listing.Price > 0 ? "$" + listing.Price.ToString("N0") : "Ask at the desk");
+            string b = listing == null ? "Reserved for new arrivals" : Sales.PriceText(listing.Price);
             Label(p, new Vector3(0f, 1.08f, 0.03f), Vector3.forward, a, 0.74f, 0.17f, Gold, FontStyles.Bold);
             Label(p, new Vector3(0f, 0.91f, 0.03f), Vector3.forward, b, 0.74f, 0.12f, Color.white, FontStyles.Normal);
             // The credit line appears only when the listing has one.
